@@ -142,6 +142,8 @@ public sealed class ProgramPreinstallerTests : IDisposable
         start.ArgumentList.Add(Path.Combine(folder, "ProgramPreinstaller.exe"));
         foreach (string argument in arguments) start.ArgumentList.Add(argument);
         start.Environment["TMPDIR"] = temp;
+        // Mono writes the program name's Polish letters as "?" outside a UTF-8 locale.
+        start.Environment["LC_ALL"] = "C.UTF-8";
         start.Environment["STANDIN_SETUP_EXIT_CODE"] = "7";
         return Process.Start(start);
     }
