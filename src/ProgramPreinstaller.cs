@@ -43,7 +43,7 @@ static class ProgramPreinstaller
         string downloadFolder = null;
         try
         {
-            string setup = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SelsalinDesktop.exe");
+            string setup = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ProgramPackage.SetupFile);
             bool download = verifyOnline || !File.Exists(setup);
             if (download)
             {
