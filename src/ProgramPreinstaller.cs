@@ -229,7 +229,7 @@ static class ProgramPreinstaller
         }
     }
 
-    static void DownloadSetup(string destination, System.Action<long> reportBytes, CancellationToken cancellationToken = default(CancellationToken))
+    static void DownloadSetup(string destination, Action<long> reportBytes, CancellationToken cancellationToken = default(CancellationToken))
     {
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ProgramPackage.DownloadUrl);
@@ -246,7 +246,7 @@ static class ProgramPreinstaller
         }
     }
 
-    static void ReceiveSetup(HttpWebRequest request, string destination, System.Action<long> reportBytes, CancellationToken cancellationToken)
+    static void ReceiveSetup(HttpWebRequest request, string destination, Action<long> reportBytes, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
